@@ -24,10 +24,7 @@ public sealed class ArgumentTests
     [InlineData(NotAbsolute, "--install-root", "C:\\", "--exe-name", "UT.exe", "--check-files")]
     public void RefusesBadArgumentsAndRoots(string message, params string[] arguments)
     {
-        string[] command = new string[arguments.Length + 1];
-        command[0] = host.Helper;
-        arguments.CopyTo(command, 1);
-        Assert.Equal((2, "", message), host.Run(command));
+        Assert.Equal((2, "", message), host.RunHelper(arguments));
     }
 
     [Fact]
@@ -35,6 +32,6 @@ public sealed class ArgumentTests
     {
         Directory.CreateDirectory(host.Linux("C:\\Plain"));
         File.WriteAllText(host.Linux("C:\\Plain\\UT.exe"), "app");
-        Assert.Equal((2, "", "INVALID_ROOT: 安装路径包含非目录。"), host.Run(host.Helper, "--install-root", "C:\\Plain\\UT.exe", "--exe-name", "UT.exe"));
+        Assert.Equal((2, "", "INVALID_ROOT: 安装路径包含非目录。"), host.RunHelper("--install-root", "C:\\Plain\\UT.exe", "--exe-name", "UT.exe"));
     }
 }

@@ -21,15 +21,15 @@ public sealed class CloseTests
         WineHost.WaitForOutput(other, "Press any key");
         WineHost.WaitForWindows("Untitled - Notepad", 2);
 
-        Assert.Equal((0, "CLOSED matched=2 closed=2 forced=0", ""), host.Run(host.Helper, "--install-root", "C:\\Close\\App", "--exe-name", "UT.exe"));
+        Assert.Equal((0, "CLOSED matched=2 closed=2 forced=0", ""), host.RunHelper("--install-root", "C:\\Close\\App", "--exe-name", "UT.exe"));
         Assert.True(first.WaitForExit(3000));
         Assert.True(second.WaitForExit(3000));
         Assert.False(other.HasExited);
 
-        Assert.Equal((0, "CLOSED matched=1 closed=1 forced=1", ""), host.Run(host.Helper, "--install-root", "C:\\Close\\Other", "--exe-name", "UT.exe"));
+        Assert.Equal((0, "CLOSED matched=1 closed=1 forced=1", ""), host.RunHelper("--install-root", "C:\\Close\\Other", "--exe-name", "UT.exe"));
         Assert.True(other.WaitForExit(3000));
 
-        Assert.Equal((0, "NO_MATCH matched=0 closed=0 forced=0", ""), host.Run(host.Helper, "--install-root", "C:\\Close\\App", "--exe-name", "UT.exe"));
+        Assert.Equal((0, "NO_MATCH matched=0 closed=0 forced=0", ""), host.RunHelper("--install-root", "C:\\Close\\App", "--exe-name", "UT.exe"));
     }
 
     [Fact]

@@ -16,16 +16,16 @@ public sealed class WineHost : IDisposable
     private readonly string folder;
     private readonly string prefix;
     private readonly List<Process> started = new List<Process>();
-    internal readonly string Helper;
+    private readonly string helper;
 
     public WineHost()
     {
         string repository = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(repository, "src", "InstallerProcess.csproj")))
             repository = Path.GetDirectoryName(repository.TrimEnd('/'));
-        Helper = Path.Combine(repository, "out", "InstallerProcess.exe");
-        if (!File.Exists(Helper))
-            throw new InvalidOperationException("Publish the helper to out/ first, as the README's test command does: " + Helper);
+        helper = Path.Combine(repository, "out", "InstallerProcess.exe");
+        if (!File.Exists(helper))
+            throw new InvalidOperationException("Publish the helper to out/ first, as the README's test command does: " + helper);
         folder = Directory.CreateTempSubdirectory("installer-process-").FullName;
         prefix = Path.Combine(folder, "prefix");
         Directory.CreateDirectory(prefix);
@@ -35,7 +35,7 @@ public sealed class WineHost : IDisposable
     }
 
     /// <summary>The helper as a Windows path, for a Windows program that starts it.</summary>
-    internal string WindowsHelper { get { return "Z:" + Helper.Replace('/', '\\'); } }
+    internal string WindowsHelper { get { return "Z:" + helper.Replace('/', '\\'); } }
 
     /// <summary>The Linux path of a path on the prefix's C: drive.</summary>
     internal string Linux(string windowsPath)
@@ -61,6 +61,15 @@ public sealed class WineHost : IDisposable
             process.WaitForExit();
             return (process.ExitCode, output.Result.Trim(), error.Result.Trim());
         }
+    }
+
+    /// <summary>Runs the helper under Wine, as an installer would, with these arguments.</summary>
+    internal (int Code, string Out, string Error) RunHelper(params string[] arguments)
+    {
+        string[] command = new string[arguments.Length + 1];
+        command[0] = helper;
+        arguments.CopyTo(command, 1);
+        return Run(command);
     }
 
     /// <summary>
