@@ -234,8 +234,8 @@ internal static class InstallerProcess
                 caller = ReadIdentity(current);
             }
             Snapshot snapshot = ReadSnapshot(args[3]);
-            HashSet<uint> protected_ids = ProtectedProcesses(snapshot);
-            Collect(snapshot, expected, caller, protected_ids, targets);
+            HashSet<uint> protectedIds = ProtectedProcesses(snapshot);
+            Collect(snapshot, expected, caller, protectedIds, targets);
             if (targets.Count == 0)
             {
                 Console.WriteLine("NO_MATCH matched=0 closed=0 forced=0");
@@ -274,7 +274,7 @@ internal static class InstallerProcess
             {
                 // A second scan catches a copy started during closing, e.g. relaunched by another
                 // process.
-                Collect(ReadSnapshot(args[3]), expected, caller, protected_ids, recheck);
+                Collect(ReadSnapshot(args[3]), expected, caller, protectedIds, recheck);
                 if (recheck.Count != 0) throw new Failure(5, "PROCESS_RESTARTED: 目标进程重新启动，请关闭应用后重试安装。");
             }
             finally { foreach (Target target in recheck) target.Dispose(); }
@@ -585,17 +585,17 @@ internal static class InstallerProcess
 
     private static HashSet<uint> ProtectedProcesses(Snapshot snapshot)
     {
-        HashSet<uint> protected_ids = new HashSet<uint>();
+        HashSet<uint> protectedIds = new HashSet<uint>();
         uint id = GetCurrentProcessId();
         // The walk stops at id 0, at an id already seen (a parent id reused in a cycle), or at a
         // parent missing from the snapshot.
-        while (id != 0 && protected_ids.Add(id))
+        while (id != 0 && protectedIds.Add(id))
         {
             uint parent;
             if (!snapshot.Parents.TryGetValue(id, out parent)) break;
             id = parent;
         }
-        return protected_ids;
+        return protectedIds;
     }
 
     private static void Collect(Snapshot snapshot, string expected, Identity caller, HashSet<uint> protectedIds, List<Target> targets)
