@@ -558,14 +558,13 @@ internal static class InstallerProcess
     {
         CheckDeadline();
         Snapshot snapshot = new Snapshot();
-        using (SafeSnapshotHandle root = CreateToolhelp32Snapshot(0x00000002, 0))
+        using (SafeSnapshotHandle handle = CreateToolhelp32Snapshot(0x00000002, 0))
         {
-            if (root.IsInvalid) throw NativeFailure("枚举进程", Marshal.GetLastWin32Error());
+            if (handle.IsInvalid) throw NativeFailure("枚举进程", Marshal.GetLastWin32Error());
             ProcessEntry entry = new ProcessEntry();
             // The entry size must be set before Process32First or the call fails.
             entry.Size = (uint)Marshal.SizeOf(typeof(ProcessEntry));
-            bool found = Process32First(root, ref entry);
-            int error;
+            bool found = Process32First(handle, ref entry);
             while (found)
             {
                 CheckDeadline();
@@ -573,9 +572,9 @@ internal static class InstallerProcess
                 // be built later.
                 snapshot.Parents[entry.Id] = entry.ParentId;
                 if (string.Equals(entry.Name, filename, StringComparison.OrdinalIgnoreCase)) snapshot.Candidates.Add(entry.Id);
-                found = Process32Next(root, ref entry);
+                found = Process32Next(handle, ref entry);
             }
-            error = Marshal.GetLastWin32Error();
+            int error = Marshal.GetLastWin32Error();
             // Error 18 (no more files) is the normal end of the process list; any other error
             // means the list may be incomplete.
             if (error != 18) throw NativeFailure("枚举进程", error);
