@@ -68,7 +68,7 @@ internal static class InstallerProcess
     [StructLayout(LayoutKind.Sequential)]
     private struct FileInformation
     {
-        internal uint Attributes;
+        internal FileAttributes Attributes;
         internal System.Runtime.InteropServices.ComTypes.FILETIME Created;
         internal System.Runtime.InteropServices.ComTypes.FILETIME Accessed;
         internal System.Runtime.InteropServices.ComTypes.FILETIME Written;
@@ -440,9 +440,9 @@ internal static class InstallerProcess
             FileInformation information;
             if (!GetFileInformationByHandle(handle, out information))
                 throw FileCheckFailure(path, RelativeFilePath(root, path), Marshal.GetLastWin32Error());
-            // A guard must be a real directory: a reparse point (0x400) or a missing directory
-            // flag (0x10) fails the whole check rather than being walked through.
-            if ((information.Attributes & 0x00000400) != 0 || (information.Attributes & 0x00000010) == 0)
+            // A guard must be a real directory: a reparse point or a missing directory flag fails
+            // the whole check rather than being walked through.
+            if ((information.Attributes & FileAttributes.ReparsePoint) != 0 || (information.Attributes & FileAttributes.Directory) == 0)
                 throw new Failure(2, "INVALID_ROOT: 文件检查不接受重解析点或非目录。");
             return handle;
         }
@@ -472,9 +472,9 @@ internal static class InstallerProcess
             FileInformation information;
             if (!GetFileInformationByHandle(entry, out information))
                 throw FileCheckFailure(path, relative, Marshal.GetLastWin32Error());
-            if ((information.Attributes & 0x00000400) != 0)
+            if ((information.Attributes & FileAttributes.ReparsePoint) != 0)
                 throw new Failure(2, "INVALID_ROOT: 文件检查拒绝重解析点 relative=\"" + relative + "\"。");
-            directory = (information.Attributes & 0x00000010) != 0;
+            directory = (information.Attributes & FileAttributes.Directory) != 0;
             // Only entries that opened successfully are counted; entries that vanished between
             // enumeration and open are skipped silently.
             ++checkedEntries;
