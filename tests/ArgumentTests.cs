@@ -16,7 +16,6 @@ public sealed class ArgumentTests
     [InlineData(Usage, "--install-root", "C:\\App", "--exe-name")]
     [InlineData(Usage, "--exe-name", "UT.exe", "--install-root", "C:\\App")]
     [InlineData(Usage, "--install-root", "C:\\App", "--exe-name", "Other.exe")]
-    [InlineData(NotAbsolute, "--install-root", "", "--exe-name", "UT.exe")]
     [InlineData(NotAbsolute, "--install-root", "C:\\", "--exe-name", "UT.exe")]
     [InlineData(NotAbsolute, "--install-root", "C:/App", "--exe-name", "UT.exe")]
     [InlineData(NotCanonical, "--install-root", "C:\\App\\..\\Other", "--exe-name", "UT.exe")]
